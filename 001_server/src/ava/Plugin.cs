@@ -1,5 +1,6 @@
 using System.Net.Http;
 using BepInEx;
+using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
@@ -21,7 +22,7 @@ namespace VhAvatar
         private Harmony _harmony;
 
         // Configurable API endpoint
-        private const string ApiBaseUrl   = "https://avatar-api.example";
+        private ConfigEntry<string> ApiBaseUrl;
         private const string ApiPath      = "/api/vhserver/avatar";
 
         private void Awake()
@@ -40,8 +41,9 @@ namespace VhAvatar
                 Log.LogInfo($"[vhavatar] Server token loaded (length: {serverToken.Length})");
             }
 
-            ApiClient = new AvatarApiClient(ApiBaseUrl, ApiPath, Log, serverToken);
-            Log.LogInfo("[vhavatar] Avatar API endpoint: https://avatar-api.example/api/vhserver/avatar (encoder: Unity ImageConversion)");
+            ApiBaseUrl = Config.Bind("API", "BaseUrl", "https://avatar-api.example", "Base URL of the avatar API");
+            ApiClient = new AvatarApiClient(ApiBaseUrl.Value, ApiPath, Log, serverToken);
+            Log.LogInfo($"[vhavatar] Avatar API endpoint: {ApiBaseUrl.Value}{ApiPath} (encoder: Unity ImageConversion)");
 
             _harmony = new Harmony(ModGuid);
             _harmony.PatchAll(System.Reflection.Assembly.GetExecutingAssembly());
