@@ -24,7 +24,7 @@ public class GameEventSender
 {
     private readonly ManualLogSource _log;
     private readonly bool _isServer;
-    private const string ApiUrl = "https://gamestatus.example/api/vhserver/events";
+    private static string ApiUrl => Plugin.EventsApiBaseUrl.Value.TrimEnd('/') + "/api/vhserver/events";
     private string? _serverToken;
     private static readonly HttpClient Client = new HttpClient();
 
@@ -483,6 +483,8 @@ public class Plugin : BaseUnityPlugin
     internal static StatusSender? Sender;
     internal static GameEventSender? EventSender;
     internal static ConfigEntry<bool>? SuppressUnityFileListing;
+    internal static ConfigEntry<string> StatsApiBaseUrl = null!;
+    internal static ConfigEntry<string> EventsApiBaseUrl = null!;
 
     private Harmony _harmony = null!;
     private StatusCollector _statusCollector = null!;
@@ -497,6 +499,9 @@ public class Plugin : BaseUnityPlugin
         Log.LogWarning("========================================");
         Log.LogWarning($"[vhstatus] STARTING {ModName} {ModVersion}");
         Log.LogWarning("========================================");
+
+        StatsApiBaseUrl = Config.Bind("API", "StatsApiBaseUrl", "https://stats-api.example", "Base URL of the stats API (/api/vhserver/stats, /api/vhserver/onoff)");
+        EventsApiBaseUrl = Config.Bind("API", "EventsApiBaseUrl", "https://gamestatus.example", "Base URL of the events API (/api/vhserver/events)");
 
         if (IsHeadless())
         {

@@ -156,7 +156,7 @@ public static class Program
         for (float end = Time.time + 1.5f; Time.time < end;) Frame();
         ZNet.instance?.Shutdown();
         Engine.DestroyAll();
-        Thread.Sleep(500);
+        Thread.Sleep(1000);
     }
 
     private static Character Creature(string name, int level)

@@ -1,6 +1,7 @@
 // Stand-in for vhtoken, the maker's separate token mod: holds the server token ([Server Token] ServerAuthToken) and the
 // API's base URL ([API] ApiBaseUrl) in vhtoken.core.cfg; the server answers "vhtoken RequestToken" with its token,
 // which the client caches.
+using System.IO;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -53,7 +54,9 @@ namespace VhToken
     {
         public static string GetServerToken(string fallbackToken, ManualLogSource log)
         {
-            string token = Plugin.ServerAuthToken?.Value;
+            // Before the plugin has woken (a mod loaded earlier asking), the token is read from its file.
+            var entry = Plugin.ServerAuthToken ?? new ConfigFile(Path.Combine(Paths.ConfigPath, "vhtoken.core.cfg"), false).Bind("Server Token", "ServerAuthToken", "");
+            string token = entry.Value;
             if (string.IsNullOrWhiteSpace(token)) token = Plugin.GetCachedToken();
             return string.IsNullOrWhiteSpace(token) ? fallbackToken ?? string.Empty : token;
         }

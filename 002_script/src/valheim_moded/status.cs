@@ -184,8 +184,8 @@ namespace VhStatus
         private readonly ManualLogSource _log;
         private static readonly HttpClient Client = new HttpClient();
         private readonly bool _isServer;
-        private const string ApiUrl = "https://stats-api.example/api/vhserver/stats";
-        private const string ApiOnOffUrl = "https://stats-api.example/api/vhserver/onoff";
+        private static string ApiUrl => Plugin.StatsApiBaseUrl.Value.TrimEnd('/') + "/api/vhserver/stats";
+        private static string ApiOnOffUrl => Plugin.StatsApiBaseUrl.Value.TrimEnd('/') + "/api/vhserver/onoff";
         private const float SendInterval = 60f; // Send stats every 60 seconds
         private const float OnOffInterval = 10f; // Send onoff status every 10 seconds
         private float _lastSendTime;
@@ -509,7 +509,7 @@ namespace VhStatus
                 };
 
                 var jsonPayload = fastJSON.JSON.ToJSON(payload, settings);
-                _log.LogInfo("[vhstatus] Uploading status update to https://stats-api.example/api/vhserver/onoff");
+                _log.LogInfo($"[vhstatus] Uploading status update to {ApiOnOffUrl}");
 
                 var request = new HttpRequestMessage(HttpMethod.Post, ApiOnOffUrl)
                 {
@@ -777,7 +777,7 @@ namespace VhStatus
                 };
                 
                 string jsonPayload = fastJSON.JSON.ToJSON(payload, settings);
-                _log.LogInfo("[vhstatus] Uploading stats to https://stats-api.example/api/vhserver/stats");
+                _log.LogInfo($"[vhstatus] Uploading stats to {ApiUrl}");
 
                 var request = new HttpRequestMessage(HttpMethod.Post, ApiUrl)
                 {
