@@ -58,6 +58,7 @@ public class Proc : IDisposable
 {
     private readonly Process _p;
     private readonly List<(DateTime at, string line)> _lines = new();
+    private readonly List<Thread> _readers = new();
 
     public Proc(string dll, string args, string cwd)
     {
@@ -66,10 +67,13 @@ public class Proc : IDisposable
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = cwd,
         };
         _p = Process.Start(psi)!;
-        _p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_lines) _lines.Add((DateTime.UtcNow, e.Data)); };
-        _p.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_lines) _lines.Add((DateTime.UtcNow, e.Data)); };
-        _p.BeginOutputReadLine();
-        _p.BeginErrorReadLine();
+        // own threads, not the pool's: the parallel tests' waits must not keep a game blocked on its output
+        foreach (var reader in new[] { _p.StandardOutput, _p.StandardError })
+        {
+            var t = new Thread(() => { string l; while ((l = reader.ReadLine()) != null) lock (_lines) _lines.Add((DateTime.UtcNow, l)); }) { IsBackground = true };
+            t.Start();
+            _readers.Add(t);
+        }
     }
 
     public List<(DateTime at, string line)> Lines { get { lock (_lines) return _lines.ToList(); } }
@@ -89,6 +93,7 @@ public class Proc : IDisposable
         _p.StandardInput.Close();
         if (!_p.WaitForExit(TimeSpan.FromSeconds(seconds))) _p.Kill(true);
         _p.WaitForExit();
+        _readers.ForEach(t => t.Join(5000));
         return Output;
     }
 

@@ -247,10 +247,11 @@ namespace UnityEngine
             c.m_destroyed = true;
         }
 
-        /// <summary>Destroys every live object, each behaviour's OnDestroy running (the game quitting).</summary>
+        /// <summary>Destroys every live object, the newest first, each behaviour's OnDestroy running (the game quitting:
+        /// the scene goes before the loader's objects made at start).</summary>
         public static void DestroyAll()
         {
-            foreach (var mb in s_behaviours.ToList()) if (mb) Object.Destroy(mb.gameObject);
+            foreach (var mb in Enumerable.Reverse(s_behaviours.ToList())) if (mb) Object.Destroy(mb.gameObject);
         }
 
         public static void Frame()
