@@ -341,6 +341,7 @@ public class ZNet : MonoBehaviour
     private static readonly long s_uid = new System.Random().Next(1, int.MaxValue) * 1000L + 7;
 
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    public List<string> m_adminList = new List<string>();
     public ZRoutedRpc m_routedRpc;
     public int m_hostPort;
     private TcpListener m_listener;
@@ -352,6 +353,8 @@ public class ZNet : MonoBehaviour
     public void Awake()
     {
         instance = this;
+        string admins = Path.Combine(PlayerProfile.m_saveDir, "adminlist.txt");
+        if (File.Exists(admins)) m_adminList = File.ReadAllLines(admins).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("/")).ToList();
         m_routedRpc = new ZRoutedRpc(m_isServer);
         m_routedRpc.SetUID(GetUID());
         if (m_isServer && m_openServerPort > 0)
@@ -482,6 +485,7 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
+    public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
     public bool IsDedicated() => m_isDedicated;
     public string GetWorldName() => m_worldName;
     public List<ZNetPeer> GetPeers() => m_peers;
