@@ -72,11 +72,14 @@ public class VacTests
     [Fact]
     public void Start_scans_the_mods_with_their_hash()
     {
-        using var server = VacSetup.Server(VacSetup.All, "[1. Allgemein]\nDebug Modus = true\n");
+        // vhxp without vhtoken: the loader skips it (missing dependency), the DLL scan finds it
+        using var server = VacSetup.Server(VacSetup.All.Append("vhxp").ToArray(), "[1. Allgemein]\nDebug Modus = true\n");
         string log = server.Proc.Finish();
 
+        Assert.Contains("Could not load [vhxp 1.0.0] because it has missing dependencies: vhtoken.core", log);
         Assert.Matches(@"\[VHVAC\] Plugin Hash: [0-9a-f]{32}", log);
-        Assert.Contains("[VHVAC] 2 Mods gefunden", log);
+        Assert.Contains("[VHVAC] 3 Mods gefunden", log);
+        Assert.Contains("[VHVAC] Mod: vhxp.core v1.0.0 - Hash: ", log);
         string md5 = Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(Path.Combine(Build.Root, "plugins", "vhvac.dll"))));
         Assert.Contains($"[VHVAC] Mod: vhvac.core v1.8.5 - Hash: {md5}", log);
         Assert.Contains("[VHVAC] Mod: com.jotunn.jotunn v2.20.0 - Hash: ", log);

@@ -29,6 +29,8 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object obj) { }
 
+        public static T[] FindObjectsOfType<T>() where T : Object => Engine.s_behaviours.OfType<T>().Where(o => o).ToArray();
+
         public static implicit operator bool(Object obj) => !ReferenceEquals(obj, null) && !obj.m_destroyed;
 
         public static bool operator ==(Object a, Object b)
@@ -51,7 +53,7 @@ namespace UnityEngine
         private bool _active = true;
 
         public int layer { get; set; }
-        public Transform transform { get; }
+        public Transform transform { get; private set; }
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -78,6 +80,16 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
+            if (c is Transform t)
+            {
+                // a RectTransform takes the place of the Transform, as in Unity
+                t.position = transform.position;
+                t.SetParent(transform.parent);
+                foreach (Transform child in transform) child.SetParent(t);
+                transform.SetParent(null);
+                m_components.Remove(transform);
+                transform = t;
+            }
             m_components.Add(c);
             Engine.Register(c);
             return c;
@@ -220,7 +232,7 @@ namespace UnityEngine
     {
         private const BindingFlags AnyInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
         internal static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
-        private static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
+        internal static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         private static readonly List<MonoBehaviour> s_notStarted = new List<MonoBehaviour>();
 
         /// <summary>Raised with each exception that a script's message or coroutine throws (as Unity logs it and goes on).</summary>

@@ -228,3 +228,54 @@ public class ObjectDB : MonoBehaviour
         return ItemDrop.ItemData.ItemType.Material;
     }
 }
+
+public static class ZDOMan
+{
+    public static long GetSessionID() => ZNet.GetUID();
+}
+
+/// <summary>The game's console: commands by name; a typed line runs the command its first word names.</summary>
+public class Terminal : MonoBehaviour
+{
+    public class ConsoleEventArgs
+    {
+        public string FullLine;
+        public string[] Args;
+        public ConsoleEventArgs(string line) { FullLine = line; Args = line.Split(' '); }
+    }
+
+    public delegate void ConsoleEvent(ConsoleEventArgs args);
+
+    public class ConsoleCommand
+    {
+        public string Command;
+        public string Description;
+        public ConsoleEvent action;
+
+        public ConsoleCommand(string command, string description, ConsoleEvent action)
+        {
+            Command = command.ToLowerInvariant();
+            Description = description;
+            this.action = action;
+            commands[Command] = this;
+        }
+    }
+
+    public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void InitTerminal()
+    {
+        new ConsoleCommand("help", "Lists the commands", args =>
+        {
+            foreach (var c in commands.Values) UnityEngine.Debug.Log($"{c.Command} - {c.Description}");
+        });
+    }
+
+    public static void TryRunCommand(string text)
+    {
+        var args = new ConsoleEventArgs(text.Trim());
+        if (commands.TryGetValue(args.Args[0].ToLowerInvariant(), out var command)) command.action(args);
+        else UnityEngine.Debug.Log("Unknown command: " + args.Args[0]);
+    }
+}

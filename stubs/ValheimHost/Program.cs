@@ -145,6 +145,7 @@ public static class Program
         root.AddComponent<EnvMan>();
         root.AddComponent<ObjectDB>();
         if (ZNet.instance.IsServer()) new GameObject("_GameMain").AddComponent<Game>();
+        Terminal.InitTerminal();
         var saves = Directory.Exists(PlayerProfile.m_saveDir) ? Directory.GetFiles(PlayerProfile.m_saveDir).Select(Path.GetFileName) : Enumerable.Empty<string>();
         UnityEngine.Debug.Log("All files in platform save data: " + string.Join(", ", saves));
     }
@@ -175,6 +176,19 @@ public static class Program
         return c;
     }
 
+    /// <summary>Each active UI element: its text, image colour and fill, anchors, position, size.</summary>
+    private static void Screen()
+    {
+        foreach (var g in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Graphic>().Where(g => g.gameObject.activeInHierarchy))
+        {
+            var rt = g.rectTransform;
+            string what = g is UnityEngine.UI.Text t ? $"Text \"{t.text}\" font={t.font?.name} size={t.fontSize}"
+                : g is UnityEngine.UI.Image i ? $"Image fill={i.fillAmount.ToString("F3", CultureInfo.InvariantCulture)}" : g.GetType().Name;
+            string rect = rt == null ? "" : $" anchors={rt.anchorMin}-{rt.anchorMax} pos={rt.anchoredPosition} size={rt.sizeDelta} scale={rt.localScale.x.ToString(CultureInfo.InvariantCulture)}";
+            Console.WriteLine($"[screen] {g.name}: {what} color={g.color}{rect}");
+        }
+    }
+
     private static void Execute(string line)
     {
         if (line.Length == 0 || line.StartsWith("#")) return;
@@ -194,6 +208,8 @@ public static class Program
                 case "globalkey": ZoneSystem.instance.SetGlobalKey(a[1]); return;
                 case "press": Input.KeysDown.Add((KeyCode)Enum.Parse(typeof(KeyCode), a[1], true)); return;
                 case "logout": Game.instance.Logout(); return;
+                case "console": Terminal.TryRunCommand(line.Substring(line.IndexOf(' ') + 1)); return;
+                case "screen": Screen(); return;
                 case "quit": _quit = true; return;
             }
             if (!player)
