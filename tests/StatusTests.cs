@@ -71,7 +71,7 @@ public class StatusServerTests
         using (var server = StatusSetup.Server(api.Url, Build.FreePort()))
             Assert.DoesNotContain("All files in platform save data", server.Proc.Finish());
         using (var server = StatusSetup.Server(api.Url, Build.FreePort(), "[Logging]\nSuppress Unity File Listing = false\n"))
-            Assert.Contains("[Info   : Unity Log] All files in platform save data", server.Proc.Finish());
+            Assert.Contains("[Info   :Unity Log] All files in platform save data", server.Proc.Finish());
     }
 
     [Fact]

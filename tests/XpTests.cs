@@ -71,6 +71,7 @@ public class XpRun : IDisposable
     }
 }
 
+[Collection("vhxp settings")]
 public class XpClientTests : IClassFixture<XpRun>
 {
     private readonly XpRun _run;
@@ -82,7 +83,7 @@ public class XpClientTests : IClassFixture<XpRun>
         Assert.Contains("[MonsterDatabase] Client loaded 62 monsters from server", _run.First);
         Assert.Contains("[vhxp] Received XP settings from server (EnableApiSync=True, MaxLevel=100, XpRateMultiplier=2)", _run.First);
         Assert.Contains("Token received from server (length: 5)", _run.First);
-        Assert.Contains("[Info   :   vhtoken] Token requested by peer", _run.Server.Proc.Output);
+        Assert.Contains("[Info   :vhtoken] Token requested by peer", _run.Server.Proc.Output);
     }
 
     [Fact]
@@ -199,6 +200,7 @@ public class XpGameTests
     }
 }
 
+[Collection("vhxp settings")]
 public class XpRuleTests
 {
     private class FixedRandom : Random

@@ -236,7 +236,7 @@ namespace UnityEngine
         private static readonly List<MonoBehaviour> s_notStarted = new List<MonoBehaviour>();
 
         /// <summary>Raised with each exception that a script's message or coroutine throws (as Unity logs it and goes on).</summary>
-        public static Action<Exception> OnException = ex => Console.WriteLine("[Error  : Unity Log] " + ex);
+        public static Action<Exception> OnException = ex => Console.WriteLine("[Error  :Unity Log] " + ex);
 
         internal static void Register(Component c)
         {

@@ -25,13 +25,13 @@ namespace UnityEngine
     public static class Debug
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void Log(object message) => Console.WriteLine("[Info   : Unity Log] " + message);
+        public static void Log(object message) => Console.WriteLine("[Info   :Unity Log] " + message);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void LogWarning(object message) => Console.WriteLine("[Warning: Unity Log] " + message);
+        public static void LogWarning(object message) => Console.WriteLine("[Warning:Unity Log] " + message);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void LogError(object message) => Console.WriteLine("[Error  : Unity Log] " + message);
+        public static void LogError(object message) => Console.WriteLine("[Error  :Unity Log] " + message);
     }
 
     public enum KeyCode { None = 0, Escape = 27, F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12 }

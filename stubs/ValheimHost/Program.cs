@@ -111,14 +111,14 @@ public static class Program
             Type[] types;
             try { types = Assembly.LoadFrom(dll).GetTypes(); }
             catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
-            catch (Exception ex) { Console.WriteLine($"[Warning:   BepInEx] Skipping {Path.GetFileName(dll)}: {ex.Message}"); continue; }
+            catch (Exception ex) { Console.WriteLine($"[Warning:BepInEx] Skipping {Path.GetFileName(dll)}: {ex.Message}"); continue; }
             foreach (var t in types.Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
             {
                 var meta = t.GetCustomAttribute<BepInPlugin>();
                 if (meta != null) found.Add((meta, t, dll));
             }
         }
-        Console.WriteLine($"[Info   :   BepInEx] {found.Count} plugins to load");
+        Console.WriteLine($"[Info   :BepInEx] {found.Count} plugins to load");
         foreach (var p in found.OrderBy(p => p.meta.GUID, StringComparer.Ordinal))
         {
             var missing = p.type.GetCustomAttributes<BepInDependency>()
@@ -126,14 +126,14 @@ public static class Program
                 .Select(d => d.DependencyGUID).ToList();
             if (missing.Count > 0)
             {
-                Console.WriteLine($"[Error  :   BepInEx] Could not load [{p.meta.Name} {p.meta.Version}] because it has missing dependencies: {string.Join(", ", missing)}");
+                Console.WriteLine($"[Error  :BepInEx] Could not load [{p.meta.Name} {p.meta.Version}] because it has missing dependencies: {string.Join(", ", missing)}");
                 continue;
             }
-            Console.WriteLine($"[Info   :   BepInEx] Loading [{p.meta.Name} {p.meta.Version}]");
+            Console.WriteLine($"[Info   :BepInEx] Loading [{p.meta.Name} {p.meta.Version}]");
             Chainloader.PluginInfos[p.meta.GUID] = new PluginInfo { Metadata = p.meta, Location = p.path };
             new GameObject(p.meta.GUID).AddComponent(p.type);
         }
-        Console.WriteLine("[Message:   BepInEx] Chainloader startup complete");
+        Console.WriteLine("[Message:BepInEx] Chainloader startup complete");
     }
 
     /// <summary>The game's part: the world loads, a client's Game only once it is connected.</summary>
