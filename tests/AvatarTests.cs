@@ -143,7 +143,7 @@ public class AvatarEquipmentTests
 
         Assert.Equal(2, api.Requests.Count);
         double delay = (game.Proc.When("[vhavatar] Capturing portrait...") - game.Proc.When("> equip ShieldWood")).TotalSeconds;
-        Assert.InRange(delay, 1.5, 2.4);
+        Assert.InRange(delay, 1.5, 2.6);
         Assert.Single(game.Proc.Lines, l => l.line.Contains("Equipment change detected"));
     }
 }

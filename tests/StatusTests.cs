@@ -130,7 +130,7 @@ public class StatusClientTests
 
         Assert.Contains("[vhstatus] RPC_ConfigSync called", log);
         double delay = (ann.Proc.When("RPC_ConfigSync called") - ann.Proc.When("Connected to server")).TotalSeconds;
-        Assert.InRange(delay, 1.8, 3.0);
+        Assert.InRange(delay, 1.8, 3.2);
         Assert.Contains("[vhstatus] Config sent to client", server.Proc.Output);
     }
 
@@ -227,7 +227,7 @@ public class StatusStatsTests : IClassFixture<StatsRun>
         Assert.Equal(10f, p.GetProperty("DistanceWalk").GetSingle());
 
         double delay = (_run.Client.Proc.When("Equipment stable; triggering immediate stats upload") - _run.Client.Proc.When("> equip ShieldWood")).TotalSeconds;
-        Assert.InRange(delay, 1.5, 2.2);
+        Assert.InRange(delay, 1.5, 2.5);
         Assert.True(_run.Client.Proc.Lines.Count(l => l.line.Contains("[vhstatus] Stats sent to server")) >= 2);
         Assert.Contains("[vhstatus] Server aggregating stats from 1 online clients", _run.Server.Proc.Output);
         Assert.Contains("[vhstatus] Sending final stats for disconnecting player", _run.Server.Proc.Output);

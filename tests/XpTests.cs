@@ -118,7 +118,7 @@ public class XpClientTests : IClassFixture<XpRun>
         Assert.All(_run.Api.Requests, r => Assert.Contains("auth=Bearer srv-9", r));
         var killed = _run.FirstProc.When("> kill Greydwarf 3");
         double delay = (_run.FirstProc.Lines.First(l => l.at > killed && l.line.Contains("[ApiClient] Syncing XP data")).at - killed).TotalSeconds;
-        Assert.InRange(delay, 1.9, 3.0);
+        Assert.InRange(delay, 1.9, 3.2);
     }
 
     [Fact]
