@@ -154,6 +154,7 @@ public class VacRuleTests
         typeof(VhVacPlugin).GetField("_effectiveConfig", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, config);
         var plugin = RuntimeHelpers.GetUninitializedObject(typeof(VhVacPlugin));
         typeof(VhVacPlugin).GetMethod("InitConfig", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(plugin, null);
+        VhVacPlugin.PluginsHash = HashHelper.CreateMd5ForPlugins(ServerMods.Values.ToList());
     }
 
     private static void Settings(bool version = true, bool exact = true, bool allowed = true, bool hash = true, string allowedMods = "")

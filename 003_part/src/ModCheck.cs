@@ -96,7 +96,7 @@ public static class ModCheck
                 return string.Format(VhVacPlugin.KickMessageUnallowedMod.Value, unallowed.Name);
         }
 
-        if (VhVacPlugin.EnableHashCheck.Value && clientHash != HashHelper.CreateMd5ForPlugins(serverMods.Values.ToList()))
+        if (VhVacPlugin.EnableHashCheck.Value && clientHash != VhVacPlugin.PluginsHash)
             return VhVacPlugin.KickMessageHashMismatch.Value;
 
         return null;

@@ -335,11 +335,17 @@ namespace UnityEngine
             Call(mb, methodName);
         }
 
+        private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
+
         private static void Call(MonoBehaviour mb, string method)
         {
-            MethodInfo m = null;
-            for (var t = mb.GetType(); t != null && m == null; t = t.BaseType)
-                m = t.GetMethod(method, AnyInstance | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+            // looked up once a type: Update is called for every behaviour in every frame
+            if (!s_messages.TryGetValue((mb.GetType(), method), out var m))
+            {
+                for (var t = mb.GetType(); t != null && m == null; t = t.BaseType)
+                    m = t.GetMethod(method, AnyInstance | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                s_messages[(mb.GetType(), method)] = m;
+            }
             if (m == null) return;
             try
             {

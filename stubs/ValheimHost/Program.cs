@@ -73,7 +73,7 @@ public static class Program
         while (!_quit)
         {
             Frame();
-            if (Game.instance == null && ZNet.instance != null && ZNet.instance.IsConnected()) Game.instance = new GameObject("_GameMain").AddComponent<Game>();
+            if (Game.instance == null && ZNet.instance != null && ZNet.instance.IsConnected()) new GameObject("_GameMain").AddComponent<Game>();
             if (Game.instance == null && Time.time > 20f)
             {
                 Console.WriteLine("Could not connect to the server");
