@@ -38,14 +38,16 @@ public class StatusServerTests
     public void Server_start_posts_a_ServerStart_event_with_the_token()
     {
         using var api = new Api();
-        using var server = StatusSetup.Server(api.Url, Build.FreePort());
+        int port = Build.FreePort();
+        using var server = StatusSetup.Server(api.Url, port);
         Assert.True(Build.WaitFor(() => StatusSetup.Events(api, "ServerStart").Count == 1, 10), server.Proc.Output);
 
         var e = StatusSetup.Events(api, "ServerStart")[0];
         Assert.Equal("Server started: Midgard", e.GetProperty("Message").GetString());
         Assert.Equal("Midgard", e.GetProperty("ServerName").GetString());
         Assert.Equal("Midgard", e.GetProperty("Data").GetProperty("worldName").GetString());
-        Assert.True(e.GetProperty("ServerPort").GetInt32() > 0);
+        Assert.Equal(port, e.GetProperty("ServerPort").GetInt32());
+        Assert.Contains($"[vhstatus] Server info: Midgard:{port} @ ", server.Proc.Output);
         Assert.False(string.IsNullOrEmpty(e.GetProperty("ServerAddress").GetString()));
         Assert.True(e.GetProperty("CreatedDate").TryGetDateTime(out _));
         Assert.Contains(api.Requests, r => r.StartsWith("POST /api/vhserver/events auth=Bearer srv-9"));
@@ -135,17 +137,15 @@ public class StatusClientTests
     }
 
     [Fact]
-    public void Boss_kill_seen_by_two_hitters_posts_one_aggregated_event()
+    public void Boss_kill_by_a_hitter_and_a_killing_blow_posts_one_aggregated_event()
     {
         using var api = new Api();
         int port = Build.FreePort();
         using var server = StatusSetup.Server(api.Url, port);
         using var ann = StatusSetup.Client(port, "Ann", "76561198000000011");
         using var ben = StatusSetup.Client(port, "Ben", "76561198000000012");
-        using var cid = StatusSetup.Client(port, "Cid", "76561198000000013");
         ann.Proc.Send("spawn", "move 1200 0 0", "hit Eikthyr 120", "wait 2", "kill Eikthyr", "wait 5");
-        ben.Proc.Send("spawn", "move 1200 0 0", "hit Eikthyr 40", "wait 2", "kill Eikthyr", "wait 5");
-        cid.Proc.Send("spawn", "wait 2", "kill Eikthyr", "wait 5");
+        ben.Proc.Send("spawn", "move 1200 0 0", "wait 2", "kill Eikthyr", "wait 5");
         Assert.True(Build.WaitFor(() => StatusSetup.Events(api, "BossKilledByPlayer").Count > 0, 20), server.Proc.Output);
         Thread.Sleep(4000);
 
@@ -159,10 +159,10 @@ public class StatusClientTests
         var parts = data.GetProperty("Participants").EnumerateArray().ToDictionary(p => p.GetProperty("Name").GetString());
         Assert.Equal(new[] { "Ann", "Ben" }, parts.Keys.OrderBy(k => k));
         Assert.Equal(120f, parts["Ann"].GetProperty("DamageDealt").GetSingle());
-        Assert.Equal(40f, parts["Ben"].GetProperty("DamageDealt").GetSingle());
+        Assert.Equal(0f, parts["Ben"].GetProperty("DamageDealt").GetSingle());
         Assert.Equal(1, parts["Ben"].GetProperty("HitCount").GetInt32());
-        Assert.Contains("[vhstatus] We did not participate in this boss kill", cid.Proc.Output);
-        Assert.DoesNotContain("Boss kill RPC sent", cid.Proc.Output);
+        Assert.Contains("[vhstatus] No damage tracked but got killing blow - sending anyway", ben.Proc.Output);
+        Assert.Contains("[vhstatus] Found m_lastHit field - Boss kill tracking ready", ben.Proc.Output);
     }
 
     [Fact]

@@ -32,10 +32,13 @@ public static class VacSetup
     private static readonly ConditionalWeakTable<Game, object> Ports = new();
     public static int Port(Game server) => (int)Ports.GetValue(server, _ => Build.FreePort());
 
-    /// <summary>A client that connects, spawns, stays a few seconds and logs out; its log.</summary>
-    public static string Client(Game server, string[] plugins, string name, string userId)
+    /// <summary>A client that connects, spawns, stays a few seconds and logs out; its log. A changed DLL goes into its plugins.</summary>
+    public static string Client(Game server, string[] plugins, string name, string userId, string changedDll = null)
     {
-        using var client = new Game(plugins).Start($"--connect 127.0.0.1:{Port(server)} --name {name} --userid {userId}");
+        using var client = new Game(plugins);
+        if (changedDll != null)
+            File.WriteAllBytes(Path.Combine(client.Dir, "BepInEx", "plugins", changedDll + ".dll"), File.ReadAllBytes(Path.Combine(Build.Root, "plugins", changedDll + ".dll")).Append((byte)0).ToArray());
+        client.Start($"--connect 127.0.0.1:{Port(server)} --name {name} --userid {userId}");
         client.Proc.Send("spawn", "wait 3", "logout");
         return client.Proc.Finish();
     }
@@ -127,13 +130,20 @@ public class VacTests
     {
         using (var server = VacSetup.Server(VacSetup.All, admins: "13"))
         {
-            Assert.DoesNotContain("Vom Server getrennt", VacSetup.Client(server, VacSetup.All, "Ann", "11"));
+            string ann = VacSetup.Client(server, VacSetup.All, "Ann", "11");
+            Assert.DoesNotContain("Vom Server getrennt", ann);
+            Assert.True(ann.IndexOf("Game started") < ann.IndexOf("Connected to server"), ann);
             Assert.Contains("[VHVAC] Vom Server getrennt: Fehlender Mod: Jotunn", VacSetup.Client(server, VacSetup.NoJotunn, "Ben", "12"));
             Assert.DoesNotContain("Vom Server getrennt", VacSetup.Client(server, VacSetup.NoJotunn, "Cid", "13"));
+            VacSetup.Client(server, new[] { "ServerSync", "Jotunn" }, "Dan", "14");
+            Assert.Contains("[VHVAC] Vom Server getrennt: Mod-Dateien stimmen nicht überein. Bitte installiere die gleichen Mods wie der Server.",
+                VacSetup.Client(server, VacSetup.NoJotunn, "Eve", "15", changedDll: "Jotunn"));
             string log = server.Proc.Finish();
             Assert.Contains("[VHVAC] Mod-Prüfung bestanden: Ann", log);
             Assert.Contains("[VHVAC] Spieler Ben wird getrennt: Fehlender Mod: Jotunn", log);
             Assert.Contains("[VHVAC] Admin Cid umgeht die Mod-Prüfung", log);
+            Assert.Contains("[VHVAC] Spieler Dan wird getrennt: Fehlender Mod: vhvac", log);
+            Assert.Contains("[VHVAC] Spieler Eve wird getrennt: Mod-Dateien stimmen nicht überein.", log);
         }
         using (var server = VacSetup.Server(VacSetup.NoJotunn))
             Assert.Contains("[VHVAC] Vom Server getrennt: Unerlaubter Mod gefunden: Jotunn", VacSetup.Client(server, VacSetup.All, "Ann", "11"));
@@ -144,8 +154,8 @@ public class VacRuleTests
 {
     private static readonly Dictionary<string, ModInfo> ServerMods = new()
     {
-        ["vhvac.core"] = new ModInfo { GUID = "vhvac.core", Name = "vhvac", Version = "1.8.5", Hash = "a" },
-        ["com.jotunn.jotunn"] = new ModInfo { GUID = "com.jotunn.jotunn", Name = "Jotunn", Version = "2.20.0", Hash = "b" },
+        ["vhvac.core"] = new ModInfo { GUID = "vhvac.core", Name = "vhvac", Version = "1.8.5", Hash = "x" },
+        ["com.jotunn.jotunn"] = new ModInfo { GUID = "com.jotunn.jotunn", Name = "Jotunn", Version = "2.20.0", Hash = "x" },
     };
 
     static VacRuleTests()
@@ -154,7 +164,6 @@ public class VacRuleTests
         typeof(VhVacPlugin).GetField("_effectiveConfig", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, config);
         var plugin = RuntimeHelpers.GetUninitializedObject(typeof(VhVacPlugin));
         typeof(VhVacPlugin).GetMethod("InitConfig", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(plugin, null);
-        VhVacPlugin.PluginsHash = HashHelper.CreateMd5ForPlugins(ServerMods.Values.ToList());
     }
 
     private static void Settings(bool version = true, bool exact = true, bool allowed = true, bool hash = true, string allowedMods = "")
@@ -166,9 +175,10 @@ public class VacRuleTests
         VhVacPlugin.AllowedMods.Value = allowedMods;
     }
 
-    private static string Check(params ModInfo[] client) => ModCheck.CheckMods(HashHelper.CreateMd5ForPlugins(client.ToList()), client.ToList(), ServerMods);
+    private static string Check(params ModInfo[] client) => ModCheck.CheckMods(client.ToList(), ServerMods);
     private static ModInfo Mod(string guid, string name, string version) => new() { GUID = guid, Name = name, Version = version, Hash = "x" };
     private static readonly ModInfo Vac = Mod("vhvac.core", "vhvac", "1.8.5"), Jotunn = Mod("com.jotunn.jotunn", "Jotunn", "2.20.0");
+    private static readonly ModInfo OtherJotunnFile = new() { GUID = "com.jotunn.jotunn", Name = "Jotunn", Version = "2.20.0", Hash = "y" };
 
     [Fact]
     public void Each_rule_in_turn_names_the_first_failure()
@@ -183,8 +193,7 @@ public class VacRuleTests
         Settings(exact: false, allowedMods: "vhvac.core");
         Assert.Equal("Unerlaubter Mod gefunden: Jotunn", Check(Vac, Jotunn));
         Settings();
-        Assert.Equal("Mod-Dateien stimmen nicht überein. Bitte installiere die gleichen Mods wie der Server.",
-            ModCheck.CheckMods("0123", new List<ModInfo> { Vac, Jotunn }, ServerMods));
+        Assert.Equal("Mod-Dateien stimmen nicht überein. Bitte installiere die gleichen Mods wie der Server.", Check(Vac, OtherJotunnFile));
     }
 
     [Fact]
@@ -199,7 +208,7 @@ public class VacRuleTests
         Settings(exact: false, hash: false, allowedMods: "vhvac.core,com.jotunn.jotunn,x.cheat");
         Assert.Null(Check(Vac, Jotunn, Mod("x.cheat", "Cheat", "1.0")));
         Settings(hash: false);
-        Assert.Null(ModCheck.CheckMods("0123", new List<ModInfo> { Vac, Jotunn }, ServerMods));
+        Assert.Null(Check(Vac, OtherJotunnFile));
     }
 
     [Fact]

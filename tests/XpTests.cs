@@ -54,7 +54,7 @@ public class XpRun : IDisposable
         string args = $"--connect 127.0.0.1:{VacSetup.Port(Server)} --name Cid --userid 76561198000000003";
         Client.Start(args).Proc.Send("spawn", "wait 8", "kill Greydwarf", "kill Greydwarf 3", "wait 3", "screen", "press F7", "wait 0.2", "screen", "press F7",
             "wait 0.2", "screen", "kill Eikthyr", "die", "console vhxp_status", "console vhxp_check_token", "console vhxp_sync_now", "wait 3",
-            "console vhxp_request_token", "wait 1");
+            "console vhxp_request_token", "wait 3", "console vhxp_check_token", "kill Boar", "wait 3");
         First = Client.Proc.Finish();
         FirstProc = Client.Proc;
         Client.Start(args).Proc.Send("spawn", "wait 1");
@@ -101,7 +101,7 @@ public class XpClientTests : IClassFixture<XpRun>
         XpRuleTests.Bind();
         XpSystem.LevelFor(total + lost, out long inLevel);
         Assert.InRange(lost, (long)Math.Round(inLevel * 0.05), (long)Math.Round(inLevel * 0.10));
-        Assert.Contains($"[vhxp] Loaded {total} XP", _run.Second);
+        Assert.Contains($"[vhxp] Loaded {total + XpSetup.Gains(_run.First, "Boar").Single()} XP", _run.Second);
     }
 
     [Fact]
@@ -129,19 +129,23 @@ public class XpClientTests : IClassFixture<XpRun>
             "Token cached: length 5", "Token request sent to server", "Forcing immediate API sync..." })
             Assert.Contains(line, log);
         Assert.Contains("[ApiClient] Syncing XP data", log[log.IndexOf("Forcing immediate API sync")..log.IndexOf("> console vhxp_request_token")]);
+        string afterRequest = log[log.IndexOf("> console vhxp_request_token")..];
+        Assert.Contains("Token cached: length 5", afterRequest[afterRequest.IndexOf("> console vhxp_check_token")..]);
+        Assert.Contains("[ApiClient] Syncing XP data", afterRequest[afterRequest.IndexOf("> kill Boar")..]);
+        Assert.DoesNotContain("Client has not received token from server yet", afterRequest);
     }
 
     [Fact]
     public void The_hud_shows_bar_and_text_as_configured_and_F7_toggles_it()
     {
         var shown = XpSetup.Screen(_run.First, 0);
-        Assert.Contains(shown, l => l.StartsWith("[screen] VhXpHud: Image") && l.Contains("color=RGBA(0.000, 0.000, 0.000, 0.000)")
-            && l.Contains("anchors=(0.0, 0.0)-(0.0, 0.0) pos=(10.0, 20.0) size=(300.0, 30.0)"));
         long total = XpSetup.Gains(_run.First, "Greydwarf").Sum();
-        Assert.Contains(shown, l => l.StartsWith($"[screen] XpBar: Image fill={total / 100.0:F3}") && l.Contains("color=RGBA(1.000, 0.000, 0.000, 1.000)"));
-        Assert.Contains(shown, l => l.StartsWith($"[screen] XpText: Text \"Level 1  {total} / 100 XP\" font=Arial size=20"));
+        Assert.Equal("[screen] VhXpHud: Canvas ScreenSpaceOverlay", shown[0]);
+        Assert.Equal("[screen] XpPanel: Image color=RGBA(0.000, 0.000, 0.000, 0.000) anchors=(0.00, 0.00)-(0.00, 0.00) pos=(10.00, 20.00) size=(300.00, 30.00) scale=1", shown[1]);
+        Assert.Equal($"[screen] XpBar: Image color=RGBA(1.000, 0.000, 0.000, 1.000) anchors=(0.00, 0.00)-({total / 100.0:F2}, 1.00) pos=(0.00, 0.00) size=(0.00, 0.00) scale=1", shown[2]);
+        Assert.StartsWith($"[screen] XpText: Text \"Level 1  {total} / 100 XP\" font=Arial size=20 color=RGBA(1.000, 1.000, 1.000, 1.000) anchors=(0.00, 0.00)-(1.00, 1.00)", shown[3]);
         Assert.Empty(XpSetup.Screen(_run.First, 1));
-        Assert.Equal(3, XpSetup.Screen(_run.First, 2).Count);
+        Assert.Equal(4, XpSetup.Screen(_run.First, 2).Count);
     }
 }
 

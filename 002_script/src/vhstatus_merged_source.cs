@@ -248,7 +248,7 @@ public class GameEventSender
                 _serverName = ZNet.instance.GetWorldName();
                 
                 // Port aus ZNet holen (via Reflection)
-                var portField = typeof(ZNet).GetField("m_hostPort", BindingFlags.NonPublic | BindingFlags.Instance);
+                var portField = typeof(ZNet).GetField("m_hostPort", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 if (portField != null)
                 {
                     var port = portField.GetValue(ZNet.instance);

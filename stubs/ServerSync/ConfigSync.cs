@@ -8,12 +8,7 @@ using HarmonyLib;
 
 namespace ServerSync
 {
-    public class SyncedConfigEntry<T>
-    {
-        public readonly ConfigEntry<T> SourceConfig;
-        public SyncedConfigEntry(ConfigEntry<T> sourceConfig) { SourceConfig = sourceConfig; }
-        public T Value => SourceConfig.Value;
-    }
+    public class SyncedConfigEntry<T> { }
 
     public class ConfigSync
     {
@@ -38,7 +33,7 @@ namespace ServerSync
         public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)
         {
             _entries.Add(configEntry);
-            return new SyncedConfigEntry<T>(configEntry);
+            return new SyncedConfigEntry<T>();
         }
 
         public SyncedConfigEntry<T> AddLockingConfigEntry<T>(ConfigEntry<T> lockingConfig) => AddConfigEntry(lockingConfig);

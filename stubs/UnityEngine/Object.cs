@@ -78,6 +78,9 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
+            // as in Unity: an object has one RectTransform, and a Canvas requires one
+            if (type == typeof(RectTransform) && transform is RectTransform) return null;
+            if (type == typeof(Canvas) && !(transform is RectTransform)) AddComponent(typeof(RectTransform));
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
             if (c is Transform t)
@@ -113,7 +116,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag { get; set; } = "Untagged";
 
         public T GetComponent<T>() => gameObject.m_components.Where(c => !c.m_destroyed).OfType<T>().FirstOrDefault();
         public T GetComponentInChildren<T>() => GetComponentsInChildren<T>(false).FirstOrDefault();
@@ -139,11 +141,9 @@ namespace UnityEngine
         private Transform _parent;
 
         public Vector3 position { get; set; }
-        public Vector3 localPosition { get => position; set => position = value; }
         public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 forward { get; set; } = Vector3.forward;
         public Transform parent { get => _parent; set => SetParent(value); }
-        public int childCount => _children.Count;
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
@@ -151,8 +151,6 @@ namespace UnityEngine
             _parent = p;
             p?._children.Add(this);
         }
-
-        public Transform GetChild(int index) => _children[index];
 
         public Transform Find(string path)
         {

@@ -99,7 +99,6 @@ namespace UnityEngine
 
         public void Apply() { }
         public Color GetPixel(int x, int y) => m_pixels[y * width + x];
-        public void SetPixel(int x, int y, Color c) => m_pixels[y * width + x] = c;
     }
 
     public static class ImageConversion

@@ -14,7 +14,6 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isBatchMode { get; set; }
-        public static string productName => "Valheim";
     }
 
     public static class SystemInfo

@@ -1,5 +1,5 @@
 // Stand-in for Unity's UI (UnityEngine.UIModule and UnityEngine.UI): plain objects holding what a HUD sets (anchors,
-// position, size, colour, fill, text, font), nothing drawn; the host's screen command prints them.
+// position, size, colour, text, font), nothing drawn; the host's screen command prints them.
 using System.Globalization;
 
 namespace UnityEngine
@@ -10,7 +10,6 @@ namespace UnityEngine
     public class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
-        public int sortingOrder { get; set; }
     }
 
     public class RectTransform : Transform
@@ -52,15 +51,7 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
     }
 
-    public class Image : Graphic
-    {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-
-        public Type type { get; set; }
-        public FillMethod fillMethod { get; set; }
-        public float fillAmount { get; set; } = 1f;
-    }
+    public class Image : Graphic { }
 
     public class Text : Graphic
     {

@@ -70,7 +70,7 @@ public class Character : MonoBehaviour
     public float m_health = 1000f;
     public float m_maxHealth = 1000f;
     public bool m_dead;
-    public HitData m_lastHit;
+    protected HitData m_lastHit;
     public SEMan m_seman = new SEMan();
     public ZDOID m_zdoid;
 
@@ -103,12 +103,10 @@ public class Character : MonoBehaviour
     public long GetOwner() => m_zdoid.UserID;
     public int GetLevel() => m_level;
     public bool IsBoss() => m_boss;
-    public bool IsPlayer() => this is Player;
     public bool IsDead() => m_dead;
     public float GetHealth() => m_health;
     public float GetMaxHealth() => m_maxHealth;
     public SEMan GetSEMan() => m_seman;
-    public string GetHoverName() => m_name;
 }
 
 public class ItemDrop : MonoBehaviour

@@ -1,6 +1,6 @@
 // Stand-in for Valheim's network layer (assembly_valheim): ZPackage, ZRpc, ZNetPeer, ZNet, ZRoutedRpc, ZDOID, over a
 // loopback TCP socket. A connection's first packet carries the peer's platform id (as Steam's socket would know it);
-// the client then sends PeerInfo, the server answers with its own; routed RPCs all pass through the server.
+// the client asks for the server's handshake, then sends PeerInfo, the server answers with its own; routed RPCs all pass through the server.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -20,7 +20,6 @@ public struct ZDOID
     public static readonly ZDOID None = new ZDOID(0L, 0u);
 
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0L && ID == 0u;
     public static bool operator ==(ZDOID a, ZDOID b) => a.UserID == b.UserID && a.ID == b.ID;
     public static bool operator !=(ZDOID a, ZDOID b) => !(a == b);
     public override bool Equals(object o) => o is ZDOID z && this == z;
@@ -70,8 +69,6 @@ public class ZPackage
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
-    public int Size() => (int)m_stream.Length;
-    public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
 
     internal void WriteObject(object o)
@@ -198,11 +195,8 @@ public class ZRpc
 
     public ZRpc(ISocket socket) { m_socket = socket; }
 
-    public ISocket GetSocket() => m_socket;
     public void Register(string name, Action<ZRpc> f) => Add(name, f);
     public void Register<T>(string name, Action<ZRpc, T> f) => Add(name, f);
-    public void Register<T, U>(string name, Action<ZRpc, T, U> f) => Add(name, f);
-    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) => Add(name, f);
 
     private void Add(string name, Delegate f) => m_functions[ZPackage.Hash(name)] = (f, f.GetType().GetGenericArguments().Skip(1).ToArray());
 
@@ -278,13 +272,8 @@ public class ZRoutedRpc
 
     public void Register(string name, Action<long> f) => Add(name, f);
     public void Register<T>(string name, Action<long, T> f) => Add(name, f);
-    public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f);
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, f);
 
     private void Add(string name, Delegate f) => m_functions[ZPackage.Hash(name)] = (f, f.GetType().GetGenericArguments().Skip(1).ToArray());
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
@@ -401,7 +390,12 @@ public class ZNet : MonoBehaviour
         peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
         peer.m_rpc.Register("Disconnect", RPC_Disconnect);
         peer.m_rpc.Register<ZDOID>("CharacterID", RPC_CharacterID);
-        if (!IsServer()) peer.m_rpc.Invoke("PeerInfo", PeerInfo());
+        if (IsServer()) peer.m_rpc.Register("ServerHandshake", rpc => rpc.Invoke("ClientHandshake"));
+        else
+        {
+            peer.m_rpc.Register("ClientHandshake", rpc => rpc.Invoke("PeerInfo", PeerInfo()));
+            peer.m_rpc.Invoke("ServerHandshake");
+        }
     }
 
     private ZPackage PeerInfo()

@@ -160,7 +160,6 @@ public class ZoneSystem : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
 
-    public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
     public List<string> GetGlobalKeys() => m_globalKeys.ToList();
 }
 
@@ -264,13 +263,7 @@ public class Terminal : MonoBehaviour
     public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void InitTerminal()
-    {
-        new ConsoleCommand("help", "Lists the commands", args =>
-        {
-            foreach (var c in commands.Values) UnityEngine.Debug.Log($"{c.Command} - {c.Description}");
-        });
-    }
+    public static void InitTerminal() { }
 
     public static void TryRunCommand(string text)
     {

@@ -21,6 +21,7 @@ public static class Program
     private static readonly Stopwatch Clock = Stopwatch.StartNew();
     private static float _waitUntil;
     private static bool _quit;
+    private static bool _joined;
 
     public static int Main(string[] args)
     {
@@ -73,13 +74,13 @@ public static class Program
         while (!_quit)
         {
             Frame();
-            if (Game.instance == null && ZNet.instance != null && ZNet.instance.IsConnected()) new GameObject("_GameMain").AddComponent<Game>();
-            if (Game.instance == null && Time.time > 20f)
+            _joined |= ZNet.instance.IsServer() || ZNet.instance.IsConnected();
+            if (!_joined && Time.time > 20f)
             {
                 Console.WriteLine("Could not connect to the server");
                 return 1;
             }
-            if (Game.instance == null || Time.time < _waitUntil) continue;
+            if (!_joined || Time.time < _waitUntil) continue;
             if (commands.TryTake(out var command)) Execute(command.Trim());
             else if (commands.IsCompleted) _quit = true;
         }
@@ -136,7 +137,7 @@ public static class Program
         Console.WriteLine("[Message:BepInEx] Chainloader startup complete");
     }
 
-    /// <summary>The game's part: the world loads, a client's Game only once it is connected.</summary>
+    /// <summary>The game's part: the world loads and the Game starts, a client's while it is still connecting.</summary>
     private static void LoadWorld()
     {
         var root = new GameObject("_NetSceneRoot");
@@ -144,7 +145,7 @@ public static class Program
         root.AddComponent<ZoneSystem>();
         root.AddComponent<EnvMan>();
         root.AddComponent<ObjectDB>();
-        if (ZNet.instance.IsServer()) new GameObject("_GameMain").AddComponent<Game>();
+        new GameObject("_GameMain").AddComponent<Game>();
         Terminal.InitTerminal();
         var saves = Directory.Exists(PlayerProfile.m_saveDir) ? Directory.GetFiles(PlayerProfile.m_saveDir).Select(Path.GetFileName) : Enumerable.Empty<string>();
         UnityEngine.Debug.Log("All files in platform save data: " + string.Join(", ", saves));
@@ -176,16 +177,27 @@ public static class Program
         return c;
     }
 
-    /// <summary>Each active UI element: its text, image colour and fill, anchors, position, size.</summary>
+    /// <summary>Each active UI tree, from its canvas down: each element's text or image colour, anchors, position, size.</summary>
     private static void Screen()
     {
-        foreach (var g in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Graphic>().Where(g => g.gameObject.activeInHierarchy))
+        var roots = UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Graphic>().Where(g => g.gameObject.activeInHierarchy)
+            .Select(g => { var t = g.transform; while (t.parent != null) t = t.parent; return t; }).Distinct();
+        foreach (var root in roots) Print(root);
+
+        static void Print(Transform tr)
         {
-            var rt = g.rectTransform;
-            string what = g is UnityEngine.UI.Text t ? $"Text \"{t.text}\" font={t.font?.name} size={t.fontSize}"
-                : g is UnityEngine.UI.Image i ? $"Image fill={i.fillAmount.ToString("F3", CultureInfo.InvariantCulture)}" : g.GetType().Name;
-            string rect = rt == null ? "" : $" anchors={rt.anchorMin}-{rt.anchorMax} pos={rt.anchoredPosition} size={rt.sizeDelta} scale={rt.localScale.x.ToString(CultureInfo.InvariantCulture)}";
-            Console.WriteLine($"[screen] {g.name}: {what} color={g.color}{rect}");
+            if (!tr.gameObject.activeSelf) return;
+            var canvas = tr.GetComponent<Canvas>();
+            if (canvas != null) Console.WriteLine($"[screen] {tr.name}: Canvas {canvas.renderMode}");
+            var g = tr.GetComponent<UnityEngine.UI.Graphic>();
+            if (g != null)
+            {
+                var rt = g.rectTransform;
+                string what = g is UnityEngine.UI.Text t ? $"Text \"{t.text}\" font={t.font?.name} size={t.fontSize}" : g.GetType().Name;
+                string rect = rt == null ? "" : $" anchors={rt.anchorMin}-{rt.anchorMax} pos={rt.anchoredPosition} size={rt.sizeDelta} scale={rt.localScale.x.ToString(CultureInfo.InvariantCulture)}";
+                Console.WriteLine($"[screen] {g.name}: {what} color={g.color}{rect}");
+            }
+            foreach (Transform child in tr) Print(child);
         }
     }
 
@@ -241,7 +253,7 @@ public static class Program
                     var hit = new HitData { m_point = c.transform.position };
                     hit.m_damage.m_damage = c.GetHealth();
                     hit.SetAttacker(player);
-                    c.m_lastHit = hit;
+                    typeof(Character).GetField("m_lastHit", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(c, hit);
                     c.m_health = 0f;
                     c.OnDeath();
                     UnityEngine.Object.Destroy(c.gameObject);

@@ -19,7 +19,6 @@ namespace fastJSON
     {
         public static JSONParameters Parameters = new JSONParameters();
 
-        public static string ToJSON(object obj) => ToJSON(obj, Parameters);
 
         public static string ToJSON(object obj, JSONParameters param)
         {

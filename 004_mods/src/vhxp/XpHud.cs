@@ -4,7 +4,7 @@ using UnityEngine.UI;
 namespace VhXp
 {
     /// <summary>
-    /// The XP bar on screen: background, a bar filled to the level progress, and a text with level and XP
+    /// The XP bar on screen: a canvas holding a panel with the background, a bar as wide as the level progress, and a text with level and XP
     /// </summary>
     public static class XpHud
     {
@@ -48,7 +48,7 @@ namespace VhXp
             if (_root == null || _bar == null || _text == null)
                 return;
             var xp = XpSystem.Instance;
-            _bar.fillAmount = xp.GetXpProgress();
+            _bar.rectTransform.anchorMax = new Vector2(xp.GetXpProgress(), 1f);
             _text.text = $"Level {xp.GetLevel()}  {xp.GetCurrentXp()} / {xp.GetXpForNextLevel()} XP";
         }
 
@@ -60,35 +60,36 @@ namespace VhXp
             _root = new GameObject("VhXpHud");
             Object.DontDestroyOnLoad(_root);
             _root.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
-            var rect = _root.AddComponent<RectTransform>();
+
+            var panel = Child("XpPanel", _root.transform);
+            var rect = panel.GetComponent<RectTransform>();
             rect.anchorMin = rect.anchorMax = rect.pivot = AnchorPoint(Plugin.XpHudAnchor.Value);
             rect.anchoredPosition = Plugin.XpHudPosition.Value;
             rect.sizeDelta = new Vector2(Width, Plugin.XpHudHeight.Value);
             rect.localScale = Vector3.one * Plugin.XpHudScale.Value;
 
-            var background = _root.AddComponent<Image>();
+            var background = panel.AddComponent<Image>();
             background.color = Plugin.XpBackgroundColor.Value.Trim().ToLowerInvariant() == "none" ? Color.clear : ParseColor(Plugin.XpBackgroundColor.Value, new Color(0.18f, 0.09f, 0f));
 
-            _bar = Child("XpBar").AddComponent<Image>();
-            _bar.type = Image.Type.Filled;
-            _bar.fillMethod = Image.FillMethod.Horizontal;
+            _bar = Child("XpBar", rect).AddComponent<Image>();
             _bar.color = ParseColor(Plugin.XpBarColor.Value, Color.white);
 
-            _text = Child("XpText").AddComponent<Text>();
+            _text = Child("XpText", rect).AddComponent<Text>();
             _text.font = Font.CreateDynamicFontFromOSFont(Plugin.XpHudFont.Value, Plugin.XpHudFontSize.Value);
             _text.fontSize = Plugin.XpHudFontSize.Value;
             _text.alignment = TextAnchor.MiddleCenter;
             _text.color = Color.white;
         }
 
-        private static GameObject Child(string name)
+        /// <summary>A UI object under the parent, filling it</summary>
+        private static GameObject Child(string name, Transform parent)
         {
             var go = new GameObject(name);
             var rect = go.AddComponent<RectTransform>();
-            rect.SetParent(_root!.transform, false);
+            rect.SetParent(parent, false);
             rect.anchorMin = Vector2.zero;
             rect.anchorMax = Vector2.one;
-            rect.sizeDelta = new Vector2(Width, Plugin.XpHudHeight.Value);
+            rect.sizeDelta = Vector2.zero;
             return go;
         }
 

@@ -102,11 +102,11 @@ namespace VhXp
 
         [HarmonyPatch(typeof(Character), nameof(Character.OnDeath))]
         [HarmonyPostfix]
-        private static void OnCharacterDeath(Character __instance)
+        private static void OnCharacterDeath(Character __instance, HitData ___m_lastHit)
         {
             if (__instance is Player || Player.m_localPlayer == null)
                 return;
-            if (__instance.m_lastHit?.GetAttacker() != Player.m_localPlayer)
+            if (___m_lastHit?.GetAttacker() != Player.m_localPlayer)
                 return;
 
             var monster = MonsterDatabase.GetMonsterData(__instance.gameObject.name);

@@ -46,6 +46,7 @@ namespace VhXp
                                     "vhtoken RequestToken"
                                 );
                                 Plugin.Log.LogInfo($"Token request sent to server (peer {serverPeer.m_uid}) via 'vhtoken RequestToken' RPC");
+                                Plugin.Instance.StartCoroutine(TokenSync.PollToken());
                             }
                             else
                             {

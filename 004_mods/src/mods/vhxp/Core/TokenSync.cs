@@ -45,6 +45,14 @@ namespace VhXp
                 RequestTokenFromServer();
             }
 
+            yield return PollToken();
+        }
+
+        /// <summary>
+        /// Poll vhtoken's cache until the server's token is there.
+        /// </summary>
+        internal static IEnumerator PollToken()
+        {
             int attempts = 0;
             while (string.IsNullOrWhiteSpace(_cachedServerToken) && attempts < 20)
             {
