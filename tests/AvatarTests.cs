@@ -128,6 +128,28 @@ public class AvatarTests
     }
 }
 
+public class AvatarCaptureTests
+{
+    [Fact]
+    public void A_capture_puts_the_items_in_the_players_hands_back_on_their_layer()
+    {
+        var go = new UnityEngine.GameObject("Player(Clone)");
+        var parent = go.transform;
+        foreach (var bone in "Visual/Armature/Hips/Spine/Spine1/Spine2/RightShoulder/RightArm/RightForeArm/RightHand/AxeBronze".Split('/'))
+        {
+            var child = new UnityEngine.GameObject(bone);
+            child.transform.SetParent(parent);
+            parent = child.transform;
+        }
+        parent.gameObject.AddComponent<UnityEngine.MeshRenderer>();
+        var player = go.AddComponent<Player>();
+
+        typeof(VhAvatar.AvatarCapture).GetMethod("CapturePlayerPng", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+            .Invoke(null, new object[] { player, new BepInEx.Logging.ManualLogSource("test"), true });
+        Assert.Equal(0, parent.gameObject.layer);
+    }
+}
+
 public class AvatarEquipmentTests
 {
     [Fact]

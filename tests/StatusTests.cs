@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
@@ -51,6 +52,23 @@ public class StatusServerTests
         Assert.False(string.IsNullOrEmpty(e.GetProperty("ServerAddress").GetString()));
         Assert.True(e.GetProperty("CreatedDate").TryGetDateTime(out _));
         Assert.Contains(api.Requests, r => r.StartsWith("POST /api/vhserver/events auth=Bearer srv-9"));
+    }
+
+    [Fact]
+    public void A_token_set_after_the_start_is_read_from_vhtokens_file_for_later_events()
+    {
+        using var api = new Api();
+        var server = new Game(StatusSetup.Plugins, new() { ["vhstatus.core.cfg"] = $"[API]\nStatsApiBaseUrl = {api.Url}\nEventsApiBaseUrl = {api.Url}\n" });
+        using var _ = server.Start($"--batchmode --server {Build.FreePort()} --world Midgard");
+        Assert.True(Build.WaitFor(() => StatusSetup.Events(api, "ServerStart").Count == 1, 30), server.Proc.Output);
+        File.WriteAllText(Path.Combine(server.Dir, "BepInEx", "config", "vhtoken.core.cfg"), "[Server Token]\nServerAuthToken = srv-9\n");
+        server.Proc.Send("globalkey nomap", "wait 2");
+        server.Proc.Finish();
+
+        var events = api.Requests.Where(r => r.StartsWith("POST /api/vhserver/events")).ToList();
+        Assert.Equal(2, events.Count);
+        Assert.Contains("auth=-", events[0]);
+        Assert.Contains("auth=Bearer srv-9", events[1]);
     }
 
     [Fact]
@@ -192,7 +210,10 @@ public class StatsRun : IDisposable
     {
         int port = Build.FreePort();
         Server = StatusSetup.Server(Api.Url, port);
-        Client = StatusSetup.Client(port, "Ann", "76561198000000011");
+        Client = new Game(StatusSetup.Plugins);
+        Directory.CreateDirectory(Path.Combine(Client.Dir, "saves"));
+        File.WriteAllText(Path.Combine(Client.Dir, "saves", "Ann.fch.txt"), "DistanceWalk=25\n");
+        Client.Start($"--connect 127.0.0.1:{port} --name Ann --userid 76561198000000011");
         Client.Proc.Send("spawn", "give Wood 20", "wait 5", "move 10 0 0", "equip AxeBronze", "equip ShieldWood", "stat EnemyKills 3", "wait 63");
         Client.Proc.Finish(90);
         Thread.Sleep(2000);
@@ -224,7 +245,7 @@ public class StatusStatsTests : IClassFixture<StatsRun>
         Assert.Equal("AxeBronze", p.GetProperty("EquippedWeapon").GetProperty("Name").GetString());
         Assert.Equal("ShieldWood", p.GetProperty("EquippedShield").GetProperty("Name").GetString());
         Assert.Equal(3f, p.GetProperty("EnemyKills").GetSingle());
-        Assert.Equal(10f, p.GetProperty("DistanceWalk").GetSingle());
+        Assert.Equal(35f, p.GetProperty("DistanceWalk").GetSingle());
 
         double delay = (_run.Client.Proc.When("Equipment stable; triggering immediate stats upload") - _run.Client.Proc.When("> equip ShieldWood")).TotalSeconds;
         Assert.InRange(delay, 1.5, 2.5);

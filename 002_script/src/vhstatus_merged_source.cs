@@ -72,7 +72,8 @@ public class GameEventSender
             var path = Path.Combine(Paths.ConfigPath, "vhtoken.core.cfg");
             if (File.Exists(path))
             {
-                var cfg = new ConfigFile(path, false);
+                var cfg = new ConfigFile(path, false) { SaveOnConfigSet = false };
+                cfg.Bind("Server Token", "ServerAuthToken", string.Empty);
                 if (cfg.TryGetEntry<string>("Server Token", "ServerAuthToken", out var entry) &&
                     entry != null &&
                     !string.IsNullOrWhiteSpace(entry.Value))
@@ -201,7 +202,8 @@ public class GameEventSender
             if (File.Exists(configPath))
             {
                 _log.LogInfo("[vhstatus] vhtoken.core.cfg found, reading...");
-                var configFile = new ConfigFile(configPath, false);
+                var configFile = new ConfigFile(configPath, false) { SaveOnConfigSet = false };
+                configFile.Bind("Server Token", "ServerAuthToken", string.Empty);
                 
                 if (configFile.TryGetEntry<string>("Server Token", "ServerAuthToken", out var tokenEntry))
                 {
@@ -301,6 +303,7 @@ public class GameEventSender
             if (string.IsNullOrEmpty(_serverToken))
             {
                 _log.LogWarning("[vhstatus] No server token, trying to get it...");
+                _tokenRequested = false;
                 TryGetServerToken();
             }
 
@@ -640,6 +643,15 @@ public static class Game_Start_Patch
                 return;
 
             Plugin.Log.LogInfo($"[vhstatus] Received client stats from peer {sender} ({jsonData.Length} bytes)");
+
+            // Nur Stats annehmen, deren Player-ID zur Verbindung des Absenders passt
+            var peer = ZNet.instance.GetPeer(sender);
+            string? claimedId = JSON.ToObject<PlayerStats>(jsonData)?.SteamId?.Replace("Steam_", "").Replace("Xbox_", "");
+            if (peer == null || claimedId != peer.m_socket.GetHostName().Replace("Steam_", "").Replace("Xbox_", ""))
+            {
+                Plugin.Log.LogWarning($"[vhstatus] Ignoring client stats from peer {sender}: player ID does not match the connection");
+                return;
+            }
 
             if (Plugin.Sender != null)
             {

@@ -2,6 +2,7 @@
 // UserInfo and Splatform's PlatformUserID. Plain state plus the behaviour the plugins patch or call.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -79,13 +80,14 @@ public class PlayerProfile
 
     private string FilePath => Path.Combine(m_saveDir, m_playerName + ".fch.txt");
 
-    /// <summary>Saves the character's custom data, one "key TAB base64(value)" a line.</summary>
+    /// <summary>Saves the character's custom data, one "key TAB base64(value)" a line, and its stats, one "stat=value" a line.</summary>
     public void SavePlayerToDisk(Player player)
     {
         m_customData = new Dictionary<string, string>(player.m_customData);
         m_logoutPoint = player.transform.position;
         Directory.CreateDirectory(m_saveDir);
-        File.WriteAllLines(FilePath, m_customData.Select(kv => kv.Key + "\t" + Convert.ToBase64String(Encoding.UTF8.GetBytes(kv.Value))));
+        File.WriteAllLines(FilePath, m_customData.Select(kv => kv.Key + "\t" + Convert.ToBase64String(Encoding.UTF8.GetBytes(kv.Value)))
+            .Concat(m_playerStats.m_stats.Select(kv => kv.Key + "=" + kv.Value.ToString(CultureInfo.InvariantCulture))));
     }
 
     private void Load()
@@ -96,6 +98,8 @@ public class PlayerProfile
             var parts = line.Split('\t');
             m_customData[parts[0]] = Encoding.UTF8.GetString(Convert.FromBase64String(parts[1]));
         }
+        foreach (var stat in File.ReadAllLines(FilePath).Where(l => !l.Contains('\t')).Select(l => l.Split('=')).Where(p => p.Length == 2))
+            m_playerStats[(PlayerStatType)Enum.Parse(typeof(PlayerStatType), stat[0])] = float.Parse(stat[1], CultureInfo.InvariantCulture);
     }
 }
 

@@ -32,6 +32,7 @@ namespace VhStatus
         {
             if (!_isServer && Player.m_localPlayer != null)
             {
+                LoadBaseline(Player.m_localPlayer);
                 TrackDistance(Player.m_localPlayer);
             }
         }

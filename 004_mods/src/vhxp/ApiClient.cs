@@ -313,7 +313,8 @@ namespace VhXp
                     string configPath = Path.Combine(BepInEx.Paths.ConfigPath, "vhtoken.cfg");
                     if (File.Exists(configPath))
                     {
-                        var configFile = new BepInEx.Configuration.ConfigFile(configPath, false);
+                        var configFile = new BepInEx.Configuration.ConfigFile(configPath, false) { SaveOnConfigSet = false };
+                        configFile.Bind("Server Token", "ServerAuthToken", string.Empty);
                         if (configFile.TryGetEntry("Server Token", "ServerAuthToken", out ConfigEntry<string>? tokenEntry))
                         {
                             if (tokenEntry != null && !string.IsNullOrWhiteSpace(tokenEntry.Value))

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Linq;
 using UnityEngine;
 
 namespace VhAvatar
@@ -333,7 +334,7 @@ namespace VhAvatar
             if (rightHand != null)
                 rendererList.AddRange(rightHand.GetComponentsInChildren<Renderer>(true));
             
-            renderers = rendererList.ToArray();
+            renderers = rendererList.Distinct().ToArray();
             
             int[] oldLayers = new int[renderers.Length];
 
