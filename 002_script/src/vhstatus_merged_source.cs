@@ -646,8 +646,7 @@ public static class Game_Start_Patch
 
             // Nur Stats annehmen, deren Player-ID zur Verbindung des Absenders passt
             var peer = ZNet.instance.GetPeer(sender);
-            string? claimedId = JSON.ToObject<PlayerStats>(jsonData)?.SteamId?.Replace("Steam_", "").Replace("Xbox_", "");
-            if (peer == null || claimedId != peer.m_socket.GetHostName().Replace("Steam_", "").Replace("Xbox_", ""))
+            if (peer == null || JSON.ToObject<PlayerStats>(jsonData)?.SteamId != GameEventPatches.FormatPlayerId(peer.m_socket.GetHostName()))
             {
                 Plugin.Log.LogWarning($"[vhstatus] Ignoring client stats from peer {sender}: player ID does not match the connection");
                 return;

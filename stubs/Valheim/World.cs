@@ -93,12 +93,13 @@ public class PlayerProfile
     private void Load()
     {
         if (!File.Exists(FilePath)) return;
-        foreach (var line in File.ReadAllLines(FilePath).Where(l => l.Contains('\t')))
+        var lines = File.ReadAllLines(FilePath);
+        foreach (var line in lines.Where(l => l.Contains('\t')))
         {
             var parts = line.Split('\t');
             m_customData[parts[0]] = Encoding.UTF8.GetString(Convert.FromBase64String(parts[1]));
         }
-        foreach (var stat in File.ReadAllLines(FilePath).Where(l => !l.Contains('\t')).Select(l => l.Split('=')).Where(p => p.Length == 2))
+        foreach (var stat in lines.Where(l => !l.Contains('\t')).Select(l => l.Split('=')).Where(p => p.Length == 2))
             m_playerStats[(PlayerStatType)Enum.Parse(typeof(PlayerStatType), stat[0])] = float.Parse(stat[1], CultureInfo.InvariantCulture);
     }
 }

@@ -1036,7 +1036,7 @@ namespace VhStatus
         /// <summary>
         /// Format player ID to match API expectations (Steam_ prefix for numeric IDs, Xbox_ prefix otherwise)
         /// </summary>
-        private static string FormatPlayerId(string playerId)
+        internal static string FormatPlayerId(string playerId)
         {
             if (string.IsNullOrEmpty(playerId))
                 return "Unknown";
