@@ -1046,7 +1046,7 @@ namespace VhStatus
             
             // API expects Steam_XXXXXX format for numeric Steam IDs (17 digits)
             // Check if it's a numeric Steam ID
-            if (System.Text.RegularExpressions.Regex.IsMatch(playerId, @"^\d+$"))
+            if (Regex.IsMatch(playerId, @"^\d+$"))
             {
                 return $"Steam_{playerId}";
             }

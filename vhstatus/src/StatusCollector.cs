@@ -126,7 +126,6 @@ namespace VhStatus
                     UserInfo localUser = UserInfo.GetLocalUser();
                     if (localUser != null)
                     {
-                        _ = localUser.UserId;
                         userId = localUser.UserId.ToString();
                         _log.LogDebug($"[vhstatus] Got User ID from UserInfo.GetLocalUser(): {userId}");
                     }

@@ -519,7 +519,7 @@ namespace VhStatus
                 // Add token header if available
                 if (!string.IsNullOrWhiteSpace(_serverToken))
                 {
-                    request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _serverToken);
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _serverToken);
                 }
 
                 var response = await Client.SendAsync(request).ConfigureAwait(false);

@@ -49,7 +49,7 @@ namespace fastJSON
 
             if (result is IDictionary<string, object>)
             {
-                result = new DynamicJson((object)(result as IDictionary<string, object>));
+                result = new DynamicJson(result);
             }
             return true;
         }
@@ -64,7 +64,7 @@ namespace fastJSON
 
             if (result is IDictionary<string, object>)
             {
-                result = new DynamicJson((object)(result as IDictionary<string, object>));
+                result = new DynamicJson(result);
             }
             else if (result is List<object>)
             {
@@ -73,7 +73,7 @@ namespace fastJSON
                 {
                     if (item is IDictionary<string, object>)
                     {
-                        items.Add(new DynamicJson((object)(item as IDictionary<string, object>)));
+                        items.Add(new DynamicJson(item));
                     }
                     else
                     {
@@ -90,7 +90,7 @@ namespace fastJSON
         {
             foreach (var item in _list)
             {
-                yield return new DynamicJson((object)(item as IDictionary<string, object>));
+                yield return new DynamicJson(item);
             }
         }
     }
