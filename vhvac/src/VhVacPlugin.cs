@@ -72,7 +72,7 @@ public class VhVacPlugin : BaseUnityPlugin
         if (!ModEnabled.Value) return;
         _harmony.PatchAll(Assembly.GetExecutingAssembly());
         JotunnPatcher.RemoveJotunnCompatibilityPatches();
-        VhLogger.LogInfo("[VHVAC] Valheim Anti-Cheat v1.8.5 geladen!");
+        VhLogger.LogInfo($"[VHVAC] Valheim Anti-Cheat v{ModVersion} geladen!");
     }
 
     private void Start()
@@ -173,7 +173,7 @@ public class VhVacPlugin : BaseUnityPlugin
     private void InitializeEffectiveConfig() {
         if (_effectiveConfig != null) return; // Bereits initialisiert
         
-        string configPath = Path.Combine(Paths.ConfigPath, "vhvac.core.cfg");
+        string configPath = Path.Combine(Paths.ConfigPath, ConfigFileName);
         
         // Prüfen ob dies als Server läuft
         bool isServer = UnityEngine.Application.isBatchMode;
