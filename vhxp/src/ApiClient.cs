@@ -48,11 +48,11 @@ namespace VhXp
             if (_syncQueued && (now - _lastSyncTime) >= cooldown)
             {
                 _syncQueued = false;
-                Plugin.Instance.StartCoroutine(SyncXpDataAsync());
+                Plugin.Instance.StartCoroutine(SyncXpDataCoroutine());
             }
         }
 
-        private IEnumerator SyncXpDataAsync()
+        private IEnumerator SyncXpDataCoroutine()
         {
             if (!Player.m_localPlayer)
                 yield break;
@@ -232,15 +232,7 @@ namespace VhXp
             }
             
             // If this is a server, get from vhtoken locally
-            if (ZNet.instance != null)
-            {
-                bool isServer = ZNet.instance.IsServer();
-                return GetServerTokenLocal();
-            }
-            else
-            {
-                return GetServerTokenLocal();
-            }
+            return GetServerTokenLocal();
         }
         
         private string GetServerTokenLocal()
@@ -313,7 +305,7 @@ namespace VhXp
                     string configPath = Path.Combine(BepInEx.Paths.ConfigPath, "vhtoken.cfg");
                     if (File.Exists(configPath))
                     {
-                        var configFile = new BepInEx.Configuration.ConfigFile(configPath, false) { SaveOnConfigSet = false };
+                        var configFile = new ConfigFile(configPath, false) { SaveOnConfigSet = false };
                         configFile.Bind("Server Token", "ServerAuthToken", string.Empty);
                         if (configFile.TryGetEntry("Server Token", "ServerAuthToken", out ConfigEntry<string>? tokenEntry))
                         {

@@ -243,14 +243,14 @@ namespace VhXp
         private static string ExtractStringValue(string json, string key)
         {
             string pattern = "\"" + key + "\"\\s*:\\s*\"([^\"]+)\"";
-            System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(json, pattern);
+            Match match = Regex.Match(json, pattern);
             return match.Success ? match.Groups[1].Value : "";
         }
 
         private static int ExtractIntValue(string json, string key)
         {
             string pattern = "\"" + key + "\"\\s*:\\s*(\\d+)";
-            System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(json, pattern);
+            Match match = Regex.Match(json, pattern);
             return match.Success && int.TryParse(match.Groups[1].Value, out int result) ? result : 0;
         }
 
