@@ -9,7 +9,7 @@ namespace VhAvatar
 {
     public sealed class AvatarApiClient
     {
-        private static readonly fastJSON.JSONParameters JsonOptions = new fastJSON.JSONParameters
+        private static readonly JSONParameters JsonOptions = new JSONParameters
         {
             UseExtensions = false,
             SerializeNullValues = false,

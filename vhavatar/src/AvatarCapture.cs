@@ -95,8 +95,7 @@ namespace VhAvatar
             // Fallback: Try to get Steam ID directly using reflection
             try
             {
-                var steamAssembly = System.Linq.Enumerable.FirstOrDefault(
-                    System.AppDomain.CurrentDomain.GetAssemblies(),
+                var steamAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(
                     a => a.GetName().Name == "Steamworks.NET" ||
                          a.GetName().Name == "Steamworks" ||
                          a.GetName().Name == "steam_api64");
