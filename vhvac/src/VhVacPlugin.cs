@@ -173,8 +173,6 @@ public class VhVacPlugin : BaseUnityPlugin
     private void InitializeEffectiveConfig() {
         if (_effectiveConfig != null) return; // Bereits initialisiert
         
-        string configPath = Path.Combine(Paths.ConfigPath, ConfigFileName);
-        
         // Prüfen ob dies als Server läuft
         bool isServer = UnityEngine.Application.isBatchMode;
         try {
@@ -182,7 +180,7 @@ public class VhVacPlugin : BaseUnityPlugin
                 .Any(a => string.Equals(a, "-server", StringComparison.OrdinalIgnoreCase));
         } catch { }
         
-        if (isServer || File.Exists(configPath)) {
+        if (isServer || File.Exists(ConfigFileFullPath)) {
             // Server oder bestehende Config-Datei: normale BepInEx Config nutzen
             _effectiveConfig = Config;
             _usingTempClientConfig = false;
