@@ -260,6 +260,7 @@ public class StatusStatsTests : IClassFixture<StatsRun>
         var onoff = _run.Api.Received("/api/vhserver/onoff");
         Assert.InRange(onoff.Count, 6, 9);
         Assert.All(onoff, o => Assert.Equal("Midgard", o.GetProperty("WorldName").GetString()));
+        Assert.All(onoff, o => Assert.False(o.GetProperty("IsPublic").GetBoolean()));
         var online = onoff.Where(o => o.GetProperty("PlayerCount").GetInt32() == 1 && o.GetProperty("OnlinePlayers").GetArrayLength() == 1).ToList();
         Assert.True(online.Count >= 4);
         var player = online[0].GetProperty("OnlinePlayers")[0];

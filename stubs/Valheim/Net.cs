@@ -321,6 +321,7 @@ public class ZNet : MonoBehaviour
     // Set by the game's start before the ZNet object wakes (the host's command line).
     public static bool m_isServer = true;
     public static bool m_isDedicated;
+    public static bool m_publicServer;
     public static int m_openServerPort;
     public static string m_serverHost;
     public static int m_serverHostPort;

@@ -57,6 +57,7 @@ public static class Program
         {
             ZNet.m_openServerPort = int.Parse(port);
             ZNet.m_isDedicated = batch;
+            ZNet.m_publicServer = opt.ContainsKey("public");
         }
 
         Tick();

@@ -775,7 +775,7 @@ namespace VhStatus
                     OnlinePlayers = GetOnlinePlayerNames(),
                     DayNumber = EnvMan.instance?.GetDay() ?? 0,
                     TimeOfDay = GetDayFraction(),
-                    IsPublic = ZNet.instance.IsServer() && ZNet.instance.IsDedicated(),
+                    IsPublic = ZNet.instance.IsServer() && ZNet.m_publicServer,
                     Version = GetValheimVersion()
                 };
             }

@@ -83,14 +83,14 @@ namespace fastJSON
                 result = items;
             }
 
-            return _dictionary.ContainsKey(binder.Name);
+            return true;
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            foreach (var item in _list)
+            foreach (var item in _list ?? new List<object>())
             {
-                yield return new DynamicJson(item);
+                yield return item is IDictionary<string, object> ? new DynamicJson(item) : item;
             }
         }
     }
