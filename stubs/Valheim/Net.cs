@@ -450,6 +450,7 @@ public class ZNet : MonoBehaviour
         Disconnect(peer);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Disconnect(ZNetPeer peer)
     {
         m_peers.Remove(peer);

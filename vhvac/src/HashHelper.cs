@@ -31,6 +31,8 @@ public static class HashHelper
                 else
                     md5.TransformBlock(fileBytes, 0, fileBytes.Length, fileBytes, 0);
             }
+            if (files.Count == 0)
+                md5.TransformFinalBlock(new byte[0], 0, 0);
             return BitConverter.ToString(md5.Hash).Replace("-", "").ToLower();
         }
     }

@@ -65,6 +65,12 @@ public static class ModCheck
         __instance.Disconnect(peer);
     }
 
+    [HarmonyPatch(typeof(ZNet), "Disconnect")]
+    [HarmonyPrefix]
+    private static void OnDisconnect(ZNetPeer peer) {
+        ReceivedMods.Remove(peer.m_rpc);
+    }
+
     private static void RPC_Kick(ZRpc rpc, string message) {
         VhVacPlugin.ConnectionError = message;
         VhVacPlugin.ErrorCount++;
