@@ -199,7 +199,12 @@ public class XpGameTests
         using (var game = new Game(XpSetup.Plugins, XpSetup.Client(api.Url)).Start("--name Bob"))
         {
             game.Proc.Send("spawn", "kill Greydwarf", "wait 3");
-            Assert.Contains("[ApiClient] No server token available - skipping sync", game.Proc.Finish());
+            Assert.True(game.Proc.WaitForLine("[ApiClient] No server token available - skipping sync"), game.Proc.Output);
+            // a token written into vhtoken's file while the game runs is read from it at the next sync
+            File.WriteAllText(Path.Combine(game.Dir, "BepInEx", "config", "vhtoken.core.cfg"), XpSetup.Client(api.Url, "tok-2")["vhtoken.core.cfg"]);
+            game.Proc.Send("kill Greydwarf", "wait 3");
+            game.Proc.Finish();
+            Assert.Contains(api.Requests, r => r.StartsWith("POST /api/vhserver/xp auth=Bearer tok-2"));
         }
     }
 }

@@ -302,7 +302,8 @@ namespace VhXp
                 // Fallback: Try reading from config file directly
                 try
                 {
-                    string configPath = Path.Combine(BepInEx.Paths.ConfigPath, "vhtoken.cfg");
+                    string configPath = Path.Combine(BepInEx.Paths.ConfigPath, "vhtoken.core.cfg");
+                    if (!File.Exists(configPath)) configPath = Path.Combine(BepInEx.Paths.ConfigPath, "vhtoken.cfg");
                     if (File.Exists(configPath))
                     {
                         var configFile = new ConfigFile(configPath, false) { SaveOnConfigSet = false };
