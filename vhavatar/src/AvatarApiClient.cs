@@ -48,7 +48,7 @@ namespace VhAvatar
             {
                 var uri = new Uri(_baseUri, relativePath);
                 var json = JSON.ToJSON(payload, JsonOptions);
-                var req = new HttpRequestMessage(HttpMethod.Post, uri)
+                using var req = new HttpRequestMessage(HttpMethod.Post, uri)
                 {
                     Content = new StringContent(json, Encoding.UTF8, "application/json")
                 };
@@ -65,7 +65,7 @@ namespace VhAvatar
                 }
                 string playerName = (payload as AvatarPayload)?.PlayerName ?? "?";
                 _log.LogInfo($"[vhavatar] Uploading avatar for {playerName} to {uri}");
-                var resp = await Client.SendAsync(req).ConfigureAwait(false);
+                using var resp = await Client.SendAsync(req).ConfigureAwait(false);
 
                 if (!resp.IsSuccessStatusCode)
                 {
